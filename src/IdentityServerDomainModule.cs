@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.Caching;
 using Volo.Abp.Identity;
 using Volo.Abp.Modularity;
 
@@ -8,7 +7,7 @@ namespace IxvoLio.Abp.IdentityServer;
 /// <summary>
 /// Adds IdentityServer and runs on its builder the actions that modules pre-configured.
 /// </summary>
-[DependsOn(typeof(AbpIdentityDomainModule), typeof(AbpCachingModule))]
+[DependsOn(typeof(AbpIdentityDomainModule))]
 public class IdentityServerDomainModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context)

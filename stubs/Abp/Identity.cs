@@ -32,6 +32,7 @@ namespace Volo.Abp.Identity
     {
         private readonly ConcurrentDictionary<Guid, IdentityUser> _users = new();
         private readonly ConcurrentDictionary<Guid, string?> _stamps = new();
+        private readonly ConcurrentDictionary<Guid, string?> _normalizedNames = new();
 
         public Task<IdentityResult> CreateAsync(IdentityUser user, CancellationToken cancellationToken)
             => Task.FromResult(_users.TryAdd(user.Id, user) ? IdentityResult.Success : IdentityResult.Failed(new IdentityError { Description = "Duplicate id" }));
@@ -39,12 +40,13 @@ namespace Volo.Abp.Identity
         public Task<IdentityResult> DeleteAsync(IdentityUser user, CancellationToken cancellationToken)
         {
             _users.TryRemove(user.Id, out _);
+            _normalizedNames.TryRemove(user.Id, out _);
             return Task.FromResult(IdentityResult.Success);
         }
         public Task<IdentityUser?> FindByIdAsync(string userId, CancellationToken cancellationToken)
             => Task.FromResult(Guid.TryParse(userId, out var id) ? _users.GetValueOrDefault(id) : null);
         public Task<IdentityUser?> FindByNameAsync(string normalizedUserName, CancellationToken cancellationToken)
-            => Task.FromResult(_users.Values.FirstOrDefault(u => u.UserName.ToUpperInvariant() == normalizedUserName));
+            => Task.FromResult(_users.Values.FirstOrDefault(u => _normalizedNames.GetValueOrDefault(u.Id) == normalizedUserName));
         public Task<string> GetUserIdAsync(IdentityUser user, CancellationToken cancellationToken) => Task.FromResult(user.Id.ToString());
         public Task<string?> GetUserNameAsync(IdentityUser user, CancellationToken cancellationToken) => Task.FromResult<string?>(user.UserName);
         public Task SetUserNameAsync(IdentityUser user, string? userName, CancellationToken cancellationToken)
@@ -52,8 +54,12 @@ namespace Volo.Abp.Identity
             user.UserName = userName!;
             return Task.CompletedTask;
         }
-        public Task<string?> GetNormalizedUserNameAsync(IdentityUser user, CancellationToken cancellationToken) => Task.FromResult<string?>(user.UserName.ToUpperInvariant());
-        public Task SetNormalizedUserNameAsync(IdentityUser user, string? normalizedName, CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task<string?> GetNormalizedUserNameAsync(IdentityUser user, CancellationToken cancellationToken) => Task.FromResult(_normalizedNames.GetValueOrDefault(user.Id));
+        public Task SetNormalizedUserNameAsync(IdentityUser user, string? normalizedName, CancellationToken cancellationToken)
+        {
+            _normalizedNames[user.Id] = normalizedName;
+            return Task.CompletedTask;
+        }
         public Task SetSecurityStampAsync(IdentityUser user, string stamp, CancellationToken cancellationToken)
         {
             _stamps[user.Id] = stamp;
