@@ -105,8 +105,13 @@ public class CarSiOAuth2GrantValidator
         if (res.ContainsKey("carsi-affiliation") && res.TryGetValue("carsi-persistent-uid",out var pkid))
         {
             // The lock key is per persistent uid, so two logins for the same person cannot both
-            // create an account and link.
-            await using var handle = await _distributedLock.TryAcquireAsync($"CarSiOAuth2GrantValidator_{pkid}");
+            // create an account and link; a login that cannot get the lock in time is refused.
+            await using var handle = await _distributedLock.TryAcquireAsync($"CarSiOAuth2GrantValidator_{pkid}", TimeSpan.FromSeconds(10));
+            if (handle == null)
+            {
+                context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant, "Invalid grant type: another login for this user is in progress", null);
+                return;
+            }
             // Links are matched on both the remote uid and the "carsioauth2" category, so a uid
             // from another provider never matches.
             var carsi = await _userExtensionRepository.FindAsync(x => x.PkId.Equals(pkid) && x.PkCategoryName.Equals("carsioauth2"));

@@ -101,8 +101,8 @@ public class CarSiOAuth2RequestHelper
             await client.GetAsync(url);
         if (!response.IsSuccessStatusCode)
         {
-           // After a failed resource call the cached token entry is refreshed, not removed.
-           await cache.RefreshAsync($"IdentityServer.CarSiOAuth2:{options.ClientId}_{code}");
+           // After a failed resource call the cached token entry is removed.
+           await cache.RemoveAsync($"IdentityServer.CarSiOAuth2:{options.ClientId}_{code}");
         }
         var responseContent = await response.Content.ReadAsStringAsync();
         logger.LogInformation("carsi Request result:"+responseContent);

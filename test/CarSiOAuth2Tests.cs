@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Volo.Abp;
 using Volo.Abp.Caching;
+using Volo.Abp.DistributedLocking;
 using Volo.Abp.Modularity;
 using Xunit;
 using IdentityUser = Volo.Abp.Identity.IdentityUser;
@@ -100,6 +101,13 @@ public class CarSiOAuth2Tests
 
         var second = await ValidateAsync(provider, await SignInAtCarSiAsync("uid-a"));
         Assert.Equal(sub, second.Subject.FindFirst("sub")!.Value);
+
+        // A login for a uid whose lock another login holds waits for it instead of going on without it.
+        var held = await provider.GetRequiredService<IAbpDistributedLock>().TryAcquireAsync("CarSiOAuth2GrantValidator_uid-l");
+        var waiting = ValidateAsync(provider, await SignInAtCarSiAsync("uid-l"));
+        Assert.NotSame(waiting, await Task.WhenAny(waiting, Task.Delay(2000)));
+        await held!.DisposeAsync();
+        Assert.False((await waiting).IsError);
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public interface IDistributedCache<TCacheItem>
 {
     Task<TCacheItem?> GetAsync(string key);
     Task SetAsync(string key, TCacheItem value, DistributedCacheEntryOptions options);
-    Task RefreshAsync(string key);
+    Task RemoveAsync(string key);
 }
 
 public class DistributedCache<TCacheItem>(IDistributedCache cache) : IDistributedCache<TCacheItem>
@@ -27,7 +27,7 @@ public class DistributedCache<TCacheItem>(IDistributedCache cache) : IDistribute
     public Task SetAsync(string key, TCacheItem value, DistributedCacheEntryOptions options)
         => cache.SetAsync(Key(key), JsonSerializer.SerializeToUtf8Bytes(value), options);
 
-    public Task RefreshAsync(string key) => cache.RefreshAsync(Key(key));
+    public Task RemoveAsync(string key) => cache.RemoveAsync(Key(key));
 }
 
 public class AbpCachingModule : AbpModule
