@@ -114,8 +114,8 @@ public class CarSiOAuth2GrantValidator
             }
             // Links are matched on both the remote uid and the "carsioauth2" category, so a uid
             // from another provider never matches.
-            var carsi = await _userExtensionRepository.FindAsync(x => x.PkId.Equals(pkid) && x.PkCategoryName.Equals("carsioauth2"));
-            if (carsi == null)
+            var userExtension = await _userExtensionRepository.FindAsync(x => x.PkId.Equals(pkid) && x.PkCategoryName.Equals("carsioauth2"));
+            if (userExtension == null)
             {
                 // The user name is the generated id without dashes, e.g. 32 hex characters, which
                 // keeps names unique without asking the person.
@@ -143,17 +143,17 @@ public class CarSiOAuth2GrantValidator
             }
 
             // A link whose user has since been deleted yields an error rather than a new account.
-            var user2 = await _userManager.FindByIdAsync(carsi.UserId.ToString());
-            if (user2 == null)
+            var existingUser = await _userManager.FindByIdAsync(userExtension.UserId.ToString());
+            if (existingUser == null)
             {
-                _logger.LogInformation($"carsi获取用户信息失败，userid={carsi.UserId}");
-                context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant,$"carsi获取用户信息失败，userid={carsi.UserId}", null);
+                _logger.LogInformation($"carsi获取用户信息失败，userid={userExtension.UserId}");
+                context.Result = new GrantValidationResult(TokenRequestErrors.InvalidGrant,$"carsi获取用户信息失败，userid={userExtension.UserId}", null);
                 
             }
             else
             {
-                await SetSuccessResultAsync(context,user2);
-                (await _userManager.UpdateSecurityStampAsync(user2)).CheckErrors();
+                await SetSuccessResultAsync(context,existingUser);
+                (await _userManager.UpdateSecurityStampAsync(existingUser)).CheckErrors();
             }
         }
         else
