@@ -128,16 +128,16 @@ public class CarSiOAuth2RequestHelper
         using RSA rsa = RSA.Create();
         rsa.ImportFromPem(pemString);
 
-        var list = new Dictionary<string, string>();
+        var decryptedInfo = new Dictionary<string, string>();
         // Every value, not just the two required keys, must be Base64 RSA ciphertext using PKCS#1
         // v1.5 padding, or decryption throws.
         foreach (var item in info)
         {
             // 解密数据
             byte[] decryptedData = rsa.Decrypt(Convert.FromBase64String(item.Value), RSAEncryptionPadding.Pkcs1);
-            list[item.Key] = Encoding.UTF8.GetString(decryptedData);
+            decryptedInfo[item.Key] = Encoding.UTF8.GetString(decryptedData);
         }
 
-        return list;
+        return decryptedInfo;
     }
 }
